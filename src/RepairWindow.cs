@@ -26,7 +26,7 @@ namespace DorviNix {
         private readonly ComboBox languageBox = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Dock = DockStyle.Fill };
         private readonly TextBox folderBox = new TextBox { Dock = DockStyle.Fill };
         private readonly TextBox backupBox = new TextBox { Dock = DockStyle.Fill, Text = RepairEngine.DefaultBackupRoot };
-        private readonly TextBox logBox = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false };
+        private readonly TextBox logBox = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
         // The command line always enables archives, so the window starts with them included.
         private readonly CheckBox archivesBox = new CheckBox { AutoSize = true, Checked = true };
         private readonly Button browseButton = new Button { AutoSize = true };
