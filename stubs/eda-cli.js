@@ -21,7 +21,7 @@ const writeSessions = sessions => {
   fs.writeFileSync(sessionsFile, JSON.stringify(sessions));
 };
 const openSession = id => {
-  const session = readSessions().find(item => item.sessionId === id && item.status !== 'closed');
+  const session = readSessions().find(item => item.sessionId === id);
   if (!session) throw new Error('No open session ' + id);
   return session;
 };

@@ -132,7 +132,7 @@ namespace DorviNix {
                     Assert.Equal("syleza", ClientInstall.Preferred(clients, sandbox.Projects, null).Id);
                     L.Use("en");
                     Assert.Equal("easyeda", ClientInstall.Preferred(clients, null, null).Id);
-                    File.Delete(Path.Combine(sandbox.Data, "Programs", "EasyEDA-Pro", "easyeda-pro.exe"));
+                    File.Delete(sandbox.Executable("easyeda"));
                     Assert.Equal("syleza", ClientInstall.Preferred(ClientInstall.Discover(), null, "easyeda").Id);
                 } finally {
                     Environment.SetEnvironmentVariable("XDG_DATA_HOME", saved);

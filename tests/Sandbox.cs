@@ -42,10 +42,15 @@ namespace DorviNix {
         /// README installs it.
         /// </summary>
         internal void Install(string edition) {
-            string folder = Path.Combine(Data, "Programs", edition == "easyeda" ? "EasyEDA-Pro" : "SYLEZA-Pro");
-            Directory.CreateDirectory(folder);
-            string stub = Path.GetFullPath(Path.Combine(RepositoryRoot, "stubs", "eda-cli.js"));
-            Execute("ln", "-s \"" + stub + "\" \"" + Path.Combine(folder, edition + "-pro.exe") + "\"");
+            Directory.CreateDirectory(Path.GetDirectoryName(Executable(edition)));
+            Execute("ln", "-s \"" + Path.Combine(RepositoryRoot, "stubs", "eda-cli.js") + "\" \"" + Executable(edition) + "\"");
+        }
+
+        /// <summary>
+        /// Where ClientInstall looks for an edition's executable in this sandbox.
+        /// </summary>
+        internal string Executable(string edition) {
+            return Path.Combine(Data, "Programs", edition == "easyeda" ? "EasyEDA-Pro" : "SYLEZA-Pro", edition + "-pro.exe");
         }
 
         internal static string RepositoryRoot {
@@ -98,8 +103,7 @@ namespace DorviNix {
         /// Runs the installed stand-in directly, as a user's client would be used.
         /// </summary>
         internal KeyValuePair<int, string> Client(string edition, string arguments) {
-            string folder = edition == "easyeda" ? "EasyEDA-Pro" : "SYLEZA-Pro";
-            return Execute(Path.Combine(Data, "Programs", folder, edition + "-pro.exe"), arguments);
+            return Execute(Executable(edition), arguments);
         }
 
         private KeyValuePair<int, string> Execute(string file, string arguments) {
