@@ -331,7 +331,7 @@ namespace DorviNix {
                 if (models.Count == 0 || string.IsNullOrWhiteSpace(models[0].Value)) continue;
                 List<ModelAttribute> titles = group.Where(item => item.Key == TitleKey).OrderByDescending(item => item.Ticket).ToList();
                 ModelReference reference = models[0].Reference;
-                // Two newest entries with equal tickets but different values leave the model
+                // Newest entries with equal tickets but different values leave the model
                 // undecided, as does a value that could not be located in its record.
                 if (Conflicts(models) || Conflicts(titles) || reference == null) Unidentified++;
                 else {
@@ -342,10 +342,10 @@ namespace DorviNix {
             embedded.Clear(); attributes.Clear();
         }
         /// <summary>
-        /// Only the top two entries are compared, because only they could tie for newest.
+        /// Every entry that ties with the newest ticket is compared with the newest entry.
         /// </summary>
         private static bool Conflicts(List<ModelAttribute> entries) {
-            return entries.Count > 1 && entries[0].Ticket == entries[1].Ticket && entries[0].Value != entries[1].Value;
+            return entries.Any(item => item.Ticket == entries[0].Ticket && item.Value != entries[0].Value);
         }
         private void AddReference(ModelReference reference) { if (reference == null) Unidentified++; else References.Add(reference); }
         private static ModelReference Locate(Regex pattern, string body, int start, string value, string title) {
