@@ -67,13 +67,13 @@ internal static class RepairEngine {
       foreach(Project project in projects.Where(p=>!p.Error)) {
         int fixable=0,unresolved=0,foreign=0;
         foreach(ModelReference r in project.References) {
-          LookupResult r2=lookups[r.LookupKey];
+          LookupResult lookup=lookups[r.LookupKey];
           // Example: states replace, valid, not-found and other-library give fixable 1, foreign 1,
           // unresolved 1. Foreign counts appear only in the log line, and any unlisted state
           // counts as unresolved.
-          if(r2.State=="replace") { r.NewId=r2.NewId; fixable++; }
-          else if(r2.State=="other-library") foreign++;
-          else if(r2.State!="valid") unresolved++;
+          if(lookup.State=="replace") { r.NewId=lookup.NewId; fixable++; }
+          else if(lookup.State=="other-library") foreign++;
+          else if(lookup.State!="valid") unresolved++;
         }
         summary.Candidates+=fixable; summary.Unresolved+=unresolved;
         string kind=project.IsArchive?L.T("归档","Archive"):L.T("工程","Project");
