@@ -187,7 +187,6 @@ namespace DorviNix {
         private static readonly Regex Embedded = new Regex("(?<!\\\\)\"3D Model\"\\s*:\\s*\"(?<id>[0-9a-fA-F]{32})(?:\\|(?<library>[0-9a-fA-F]{32}))?\"");
         private static readonly Regex Attribute = new Regex("(?<!\\\\)\"value\"\\s*:\\s*\"(?<id>[0-9a-fA-F]{32})(?:\\|(?<library>[0-9a-fA-F]{32}))?\"");
         private const string ModelKey = "3D Model", TitleKey = "3D Model Title";
-        private const string RefPattern = "(?<id>[0-9a-fA-F]{32})(?:\\|(?<library>[0-9a-fA-F]{32}))?";
         internal TextSource(string entryName, byte[] data) {
             EntryName = entryName;
             // All reference offsets are character positions in this decoded text, and Build
